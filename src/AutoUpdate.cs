@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
 using System.Threading;
+using System.Windows;
 
 namespace Launcher_vellelix
 {
@@ -57,6 +61,16 @@ namespace Launcher_vellelix
         public event EventCheckUpdateComplete OnCheckUpdateComplete;
 
         /// <summary>
+        /// Evenement lorsque le téléchargement de la mise à jour a échoué
+        /// </summary>
+        public event EventCheckUpdateComplete OnDownloadComplete;
+
+        /// <summary>
+        /// Raison de l'échec de la mise à jour
+        /// </summary>
+        public string LastError { get; private set; }
+
+        /// <summary>
         /// Constructeur de AutoUpdate
         /// </summary>
         /// <param name="version">Version du Launcher</param>
@@ -103,6 +117,45 @@ namespace Launcher_vellelix
             }
         }
 
+        /// <summary>
+        /// Télécharger et lancer la mise à jour
+        /// </summary>
+        /// <returns>false si aucune mise à jour n'est connue</returns>
+        public bool Run(Window gui)
+        {
+            if (update_infos == null || !update_infos.ContainsKey("Link")) return false;
+
+            Thread DownloadThread = new Thread(new ParameterizedThreadStart(DownloadUpdate));
+            DownloadThread.Priority = ThreadPriority.Lowest;
+            DownloadThread.Name = "Download Update Launcher";
+            DownloadThread.Start(gui);
+            return true;
+        }
+
+        /// <summary>
+        /// Thread de téléchargement de la mise à jour, puis fermeture du launcher pour qu'elle le remplace
+        /// </summary>
+        private void DownloadUpdate(object gui)
+        {
+            try
+            {
+                string link = update_infos["Link"];
+                string file = Path.Combine(Path.GetTempPath(), Path.GetFileName(new Uri(link).LocalPath));
+                using (WebClient client = new WebClient())
+                {
+                    client.DownloadFile(link, file);
+                }
+                Process.Start(file);
+                ((Window)gui).Dispatcher.Invoke((Action)delegate { Application.Current.Shutdown(); });
+                return;
+            }
+            catch (Exception e)
+            {
+                LastError = "Échec de la mise à jour : " + e.Message;
+            }
+
+            if (OnDownloadComplete != null) OnDownloadComplete(this);
+        }
 
         /// <summary>
         /// Vérifier s'il y a une mise à jour

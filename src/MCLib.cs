@@ -1,6 +1,7 @@
 using Ionic.Zip;
 using Launcher_vellelix.Properties;
 using Launcher_vellelix.Version;
+using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -63,6 +64,27 @@ namespace Launcher_vellelix
 		public static string ComputeMD5(Lantelix.DataManager.DataString input)
 		{
 			return input.MD5().Hexa().ToLower();
+		}
+
+		/// <summary>
+		/// Chemin de javaw.exe (java.exe pour la console) du JRE courant d'après le registre,
+		/// sinon le nom seul de la commande, cherchée dans le PATH.
+		/// </summary>
+		public static string GetJavaInstallationPath(bool console)
+		{
+			string exe = console ? "java" : "javaw";
+			try
+			{
+				using (RegistryKey jre = Registry.LocalMachine.OpenSubKey("SOFTWARE\\JavaSoft\\Java Runtime Environment"))
+				using (RegistryKey current = jre.OpenSubKey((string)jre.GetValue("CurrentVersion")))
+				{
+					string java_home = (string)current.GetValue("JavaHome");
+					if (!string.IsNullOrEmpty(java_home))
+						return Path.Combine(java_home, "bin", exe + ".exe");
+				}
+			}
+			catch (Exception) { }
+			return exe;
 		}
 
 		public static bool Is64bit()

@@ -1044,6 +1044,15 @@ namespace Launcher_vellelix
             OptTwitch.EnableTwitch = this.chkActiveTwitch.IsChecked.Value;
         }
 
+        private void cboMemory_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var item = this.cboMemory.SelectedItem as ComboBoxItem;
+            if (item != null)
+            {
+                OptMemory.DefaultValue = ((OptMemory)item.Content).Value;
+            }
+        }
+
         private void butCloseUpdate_Click(object sender, RoutedEventArgs e)
         {
             this.grdUpdate.Visibility = Visibility.Hidden;

@@ -18,7 +18,7 @@ using System.Net.Security;
 using System.Net.NetworkInformation;
 using System.Media;
 using System.Windows.Input;
-using Tronics.DataManager;
+using Lantelix.DataManager;
 using System.Windows.Media.Animation;
 using System.Security.Cryptography;
 
@@ -86,6 +86,10 @@ namespace Launcher_vellelix
         public static void Trace(object source, string message)
         {
             TimeSpan span = DateTime.Now - Start;
+            if (App.CONSOLE)
+            {
+                Console.WriteLine("[{0}] {1} : {2}", span, source.GetType().Name, message);
+            }
         }
 
     }

@@ -10,6 +10,11 @@ namespace Launcher_vellelix.Version
     {
         private const int MAX_ERROR = 3;
 
+        public const string REF_FB = "FB";
+        public const string REF_HC = "HC";
+        public const string REF_SRP = "SRP";
+        public const string REF_CREA = "CREA";
+
         public string Ref { get; private set; }
         public string Name { get; private set; }
         public string Version { get; private set; }

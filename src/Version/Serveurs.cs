@@ -204,7 +204,7 @@ namespace Launcher_vellelix.Version
 
             MCConfig.Trace(this, "Starting Serveur Init");
 
-            DefaultMinecraft = new MinecraftVersion(null, "Minecraft", "minecraft.jar");
+            DefaultMinecraft = new MinecraftVersion(null, "minecraft.jar", null);
         }
         ~Serveurs()
         {
@@ -472,7 +472,7 @@ namespace Launcher_vellelix.Version
             foreach (KeyValuePair<string, MinecraftVersion> kv in version_list)
             {
                 MinecraftVersion version = kv.Value;
-                if (version.IsUsed && !version.IsInstalled() && version.LauncherVersion >= MainWindow.BUILD_VERSION)
+                if (version.IsUsed && !version.IsInstalled() && MainWindow.BUILD_VERSION >= version.LauncherVersion)
                 {
                     version.Download();
 

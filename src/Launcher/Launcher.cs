@@ -5,8 +5,9 @@ using System.Reflection;
 using System.Threading;
 using System.Windows;
 using Microsoft.Win32;
+using Launcher_vellelix.Version;
 
-namespace Launcher_vellelix
+namespace Launcher_vellelix.Launcher
 {
     public class Launcher
     {
@@ -22,25 +23,26 @@ namespace Launcher_vellelix
             this.user = user;
         }
 
-        public string Launch(MinecraftVersion version, Window gui)
+        public string Launch(MinecraftVersion version, Window gui, bool demo)
         {
-            return Launch(version, null, gui);
+            return Launch(version, null, gui, demo);
         }
 
         public string Launch(Server serveur, Window gui)
         {
-            return Launch(serveur.VersionInfos, serveur, gui);
+            return Launch(serveur.VersionInfos, serveur, gui, false);
         }
 
-        public string Launch(MinecraftVersion version, Server serveur, Window gui)
+        public string Launch(MinecraftVersion version, Server serveur, Window gui, bool demo)
         {
             Gui = gui;
 
             String javabin = MCLib.GetJavaInstallationPath(false);
             String title = TITLE_PREFIXE + (!String.IsNullOrEmpty(version.Version) ? " - " + version.Version : "") + (serveur == null ? "" : " - " + serveur.Name);
             string arg_jar = version.Jar;
+            OptMemory memory = new OptMemory(OptMemory.DefaultValue);
 
-            string args = string.Format("-Xmx1024M -Xms1024M -jar \"{0}\" \"--parent-dir={2}\" \"--jar={3}\" \"--username={4}\" \"--session-id={5}\" \"--title={6}\" --x={7} --y={8} --width={9} --height={10} ",
+            string args = string.Format("-Xmx{11}M -Xms{11}M -jar \"{0}\" \"--parent-dir={2}\" \"--jar={3}\" \"--username={4}\" \"--session-id={5}\" \"--title={6}\" --x={7} --y={8} --width={9} --height={10} ",
                 Path.GetDirectoryName(Assembly.GetAssembly(typeof(Launcher)).CodeBase).Replace("file:\\", "") + Path.DirectorySeparatorChar + "MCLauncher.jar",
                 MCLib.MinecraftBinPath.Replace("\\", "\\\\"),
                 MCLib.MinecraftPath.Replace("\\", "\\\\"),
@@ -51,12 +53,22 @@ namespace Launcher_vellelix
                 gui.Left,
                 gui.Top,
                 gui.Width,
-                gui.Height
+                gui.Height,
+                memory.Megabytes
                 );
 
             if (serveur != null)
             {
                 args += string.Format("\"--server={0}\" --port={1} ", EscapeQuotes(serveur.IP), serveur.Port);
+            }
+            if (demo)
+            {
+                args += "--demo ";
+            }
+            if (version.IsLocal)
+            {
+                version.Download();
+                args = version.getArguments(user, memory, demo);
             }
 
             try
@@ -67,7 +79,7 @@ namespace Launcher_vellelix
 
                 Thread MCThread = new Thread(new ParameterizedThreadStart(MCListener));
                 MCThread.Priority = ThreadPriority.Lowest;
-                MCThread.Start(process.Id);
+                MCThread.Start(process);
             }
             catch (Exception e)
             {
@@ -82,16 +94,13 @@ namespace Launcher_vellelix
             return value == null ? value : value.Replace("\"", "\\\"");
         }
 
-        private void MCListener(Object process_id)
+        private void MCListener(Object mc_process)
         {
-            int pid = (int)process_id;
+            Process process = (Process)mc_process;
 
             try
             {
-                while (Process.GetProcessById(pid) != null)
-                {
-                    Thread.Sleep(200);
-                }
+                process.WaitForExit();
             }
             catch (Exception)
             {
@@ -103,6 +112,10 @@ namespace Launcher_vellelix
             {
                 Gui.Visibility = Visibility.Visible;
                 Gui.Focus();
+                if (process.HasExited && process.ExitCode != 0 && Gui is MainWindow)
+                {
+                    ((MainWindow)Gui).ShowMCExitError(process);
+                }
             }, null);
         }
     }
