@@ -37,25 +37,24 @@ namespace Launcher_vellelix
 		public static string httpGET(string URI)
 		{
 			WebRequest req = WebRequest.Create(URI);
-			WebResponse resp = req.GetResponse();
-			StreamReader sr = new StreamReader(resp.GetResponseStream());
-			return sr.ReadToEnd().Trim();
+			using (WebResponse resp = req.GetResponse())
+			using (StreamReader sr = new StreamReader(resp.GetResponseStream()))
+				return sr.ReadToEnd().Trim();
 		}
 
 		public static string httpPOST(string URI, string data, string type)
 		{
 			Lantelix.DataManager.DataString datas = new Lantelix.DataManager.DataString(data);
-			ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 			HttpWebRequest req = (HttpWebRequest)WebRequest.Create(URI);
 			req.Method = "POST";
 			req.ContentType = type + "; charset=utf-8";
 			req.ContentLength = datas.Length;
-			Stream stream = req.GetRequestStream();
-			stream.Write(datas.ByteArray, 0, datas.Length);
-			stream.Close();
-			HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
-			StreamReader sr = new StreamReader(resp.GetResponseStream());
-			return sr.ReadToEnd().Trim();
+			using (Stream stream = req.GetRequestStream())
+				stream.Write(datas.ByteArray, 0, datas.Length);
+			using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
+			using (StreamReader sr = new StreamReader(resp.GetResponseStream()))
+				return sr.ReadToEnd().Trim();
 		}
 		public static string ComputeMD5(string file)
 		{

@@ -31,7 +31,7 @@ namespace Launcher_vellelix
             MainWindow.VERSION = string.Format("{0}.{1}.{2}", version.Major, version.Minor, version.Build);
             MainWindow.BUILD_VERSION = version.Revision;
 
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
         }
 
         public Launcher_vellelix.Launcher.Launcher launch;
@@ -133,6 +133,9 @@ namespace Launcher_vellelix
             this.autoUpdater = new AutoUpdate(MainWindow.VERSION, MainWindow.BUILD_VERSION);
             this.autoUpdater.OnCheckUpdateComplete += new AutoUpdate.EventCheckUpdateComplete(this.autoUpdater_OnCheckUpdateComplete);
             this.autoUpdater.OnDownloadComplete += new AutoUpdate.EventCheckUpdateComplete(this.autoUpdater_OnDownloadComplete);
+            // La vérification a pu finir avant l'abonnement
+            if (this.autoUpdater.IsVersionChecked)
+                this.autoUpdater_OnCheckUpdateComplete(this.autoUpdater);
         }
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
@@ -704,12 +707,10 @@ namespace Launcher_vellelix
             this.grdLogin.IsEnabled = false;
             lblLoginError.Text = "";
             this.imgLoading.Visibility = Visibility.Visible;
-            if (!this.CheckLogin())
+            if (!this.CheckLogin() || !this.CheckPassword())
             {
-                return;
-            }
-            if (!this.CheckPassword())
-            {
+                this.grdLogin.IsEnabled = true;
+                this.imgLoading.Visibility = Visibility.Hidden;
                 return;
             }
             this.user.Connect(this.txtLogin.Text, this.txtPassword.Password);
@@ -747,7 +748,7 @@ namespace Launcher_vellelix
 
         private bool CheckLogin()
         {
-            if (this.txtLogin.Text == null)
+            if (string.IsNullOrEmpty(this.txtLogin.Text))
             {
                 MessageBox.Show("Veuillez entrer votre login Minecraft", this.Title, MessageBoxButton.OK, MessageBoxImage.Hand);
                 return false;
@@ -757,7 +758,7 @@ namespace Launcher_vellelix
 
         private bool CheckPassword()
         {
-            if (this.txtLogin.Text == null)
+            if (string.IsNullOrEmpty(this.txtPassword.Password))
             {
                 MessageBox.Show("Veuillez entrer votre mot de passe Minecraft", this.Title, MessageBoxButton.OK, MessageBoxImage.Hand);
                 return false;

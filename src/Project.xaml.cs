@@ -169,8 +169,8 @@ namespace Launcher_vellelix
                     Dispatcher.Invoke(new Action(delegate
                     {
                         SizeToContent = SizeToContent.Manual;
-                        vellelixWebcontent.Width -= margin.Value.Left - margin.Value.Right;
-                        vellelixWebcontent.Height -= margin.Value.Top - margin.Value.Bottom;
+                        vellelixWebcontent.Width -= margin.Value.Left + margin.Value.Right;
+                        vellelixWebcontent.Height -= margin.Value.Top + margin.Value.Bottom;
                         vellelixWebcontent.Margin = new Thickness(margin.Value.Left, margin.Value.Top, 0, 0);
                     }));
                 }));

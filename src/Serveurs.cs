@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Web;
 using System.Windows;
 using System.Xml;
 using Tronics.DataManager;
@@ -83,7 +84,7 @@ namespace Launcher_vellelix
         {
             get
             {
-                if (server_list.ContainsKey(reference)) return server_list[reference];
+                if (server_list != null && server_list.ContainsKey(reference)) return server_list[reference];
                 return null;
             }
         }
@@ -126,7 +127,7 @@ namespace Launcher_vellelix
                     DOMAIN,
                     Version,
                     Build,
-                    Username
+                    HttpUtility.UrlEncode(Username)
                     ));
 
                 XmlDocument doc = new XmlDocument();
@@ -199,8 +200,14 @@ namespace Launcher_vellelix
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception err)
             {
+                // La liste reste vide ou partielle : on le signale
+                App.MsgBox(
+                    "Erreur :" + Environment.NewLine +
+                    "La liste des serveurs et des versions n'a pas pu être chargée." + Environment.NewLine +
+                    err.Message,
+                    MessageBoxImage.Error);
             }
 
             is_version_checked = true;
@@ -284,6 +291,7 @@ namespace Launcher_vellelix
 
             // Attente maximale de 3s
             TimeSpan maxtime = new TimeSpan(0, 0, 3);
+            TcpClient client = null;
 
             try
             {
@@ -291,7 +299,7 @@ namespace Launcher_vellelix
                 IPAddress adr = Dns.GetHostAddresses(server.IP)[0];
                 IPEndPoint EP = new IPEndPoint(adr, server.Port);
 
-                TcpClient client = new TcpClient();
+                client = new TcpClient(adr.AddressFamily);
 
                 client.ReceiveTimeout = (int)maxtime.TotalMilliseconds;
                 client.SendTimeout = (int)maxtime.TotalMilliseconds;
@@ -392,6 +400,7 @@ namespace Launcher_vellelix
             // Si serveur ferme mais accès à la machine par exemple
             catch (Exception)
             {
+                if (client != null) client.Close();
                 server.setStateOffline();
             }
 

@@ -30,6 +30,8 @@ namespace Launcher_vellelix.Launcher
 
         public string Launch(Server serveur, Window gui)
         {
+            if (serveur == null)
+                return "Ce serveur n'est pas disponible.";
             return Launch(serveur.VersionInfos, serveur, gui, false);
         }
 

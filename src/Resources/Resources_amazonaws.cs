@@ -251,7 +251,7 @@ namespace Launcher_vellelix.Resources
                         return false;
                     }
                 }
-                return true;
+                return isUpdated();
             }
         }
     }

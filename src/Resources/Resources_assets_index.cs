@@ -151,7 +151,10 @@ namespace Launcher_vellelix.Resources
                 {
                     return false;
                 }
-                rf.Virtualize();
+                if (!rf.Virtualize())
+                {
+                    success = false;
+                }
             }
             if (success)
             {
@@ -377,7 +380,7 @@ namespace Launcher_vellelix.Resources
                         }
                     }
                 }
-                return true;
+                return isUpdated();
             }
 
             public bool Virtualize()

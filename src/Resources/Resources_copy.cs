@@ -43,7 +43,7 @@ namespace Launcher_vellelix.Resources
                 return true;
             }
 
-            if (!Download_File())
+            if (!Download_File() || !IsFileUpdated())
             {
                 return false;
             }

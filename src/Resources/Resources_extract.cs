@@ -52,6 +52,7 @@ namespace Launcher_vellelix.Resources
             }
             catch (Exception)
             {
+                IsUpdated = false;
                 FileInfo fichier = new FileInfo(FILE_RESOURCES);
                 if (fichier.Exists)
                 {

@@ -292,7 +292,7 @@ namespace Launcher_vellelix.Version
 				}
 				catch (Exception)
 				{
-					dir.Delete();
+					dir.Delete(true);
 					return false;
 				}
 			}

@@ -33,7 +33,7 @@ namespace Launcher_vellelix.Version
 				IPEndPoint destination = new IPEndPoint(Address, ping_serv.Port);
 				int pingTime = -1;
 				DataString received_data = new DataString();
-				using (TcpClient sock = new TcpClient())
+				using (TcpClient sock = new TcpClient(Address.AddressFamily))
 				{
 					sock.ReceiveTimeout = (int)TimeOut.TotalMilliseconds;
 					sock.SendTimeout = (int)TimeOut.TotalMilliseconds;
@@ -148,7 +148,12 @@ namespace Launcher_vellelix.Version
 					if (received_data[0] == 0xFF)
 						length = received_data[2] * 2 + 3;
 					else
-						break;
+					{
+						// Longueur du paquet (VarInt) suivie du paquet
+						int packet_length = 0, i = 0;
+						do packet_length |= (received_data[i] & 0x7F) << (7 * i); while ((received_data[i++] & 0x80) != 0);
+						length = packet_length + i;
+					}
 				}
 				Thread.Sleep(5);
 			} while (received_data.Length < length && (DateTime.Now - debutPing) < TimeOut);

@@ -48,8 +48,11 @@ namespace Launcher_vellelix.Version
 
         public EState getState(string site)
         {
-            if (States.ContainsKey(site))
-                return States[site];
+            lock (States)
+            {
+                if (States.ContainsKey(site))
+                    return States[site];
+            }
             return EState.Unknow;
         }
 
@@ -121,13 +124,16 @@ namespace Launcher_vellelix.Version
                 string site = m.Groups["site"].Value;
                 EState state = m.Groups["state"].Value == "green" ? EState.On : EState.Off;
 
-                if (States.ContainsKey(site))
+                lock (States)
                 {
-                    States[site] = state;
-                }
-                else
-                {
-                    States.Add(site, state);
+                    if (States.ContainsKey(site))
+                    {
+                        States[site] = state;
+                    }
+                    else
+                    {
+                        States.Add(site, state);
+                    }
                 }
             }
             // Reaching here means the download and the parse both worked, so the status server

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using System.Web;
 using System.Xml;
 using System.Windows;
 
@@ -229,7 +230,7 @@ namespace Launcher_vellelix.Version
                 try
                 {
                     // Récuperation du fichier XML distant
-                    string urlinfo = String.Format("{0}://{1}/launcher/serveur.php?version={2}&buildversion={3}&username={4}", HTTP, DOMAIN, Version, Build, Username);
+                    string urlinfo = String.Format("{0}://{1}/launcher/serveur.php?version={2}&buildversion={3}&username={4}", HTTP, DOMAIN, Version, Build, HttpUtility.UrlEncode(Username));
                     MCConfig.Trace(this, "- Downloading " + urlinfo);
                     result = MCLib.httpGET(urlinfo);
                     is_offline = false;
@@ -404,8 +405,14 @@ namespace Launcher_vellelix.Version
                 #endregion
 
             }
-            catch (Exception)
+            catch (Exception err)
             {
+                // La liste reste vide ou partielle : on le signale
+                App.MsgBox(
+                    "Erreur :" + Environment.NewLine +
+                    "La liste des serveurs et des versions n'a pas pu être chargée." + Environment.NewLine +
+                    err.Message,
+                    MessageBoxImage.Error);
             }
             // Get Local Versions
             getLocalVersions();
@@ -611,7 +618,7 @@ namespace Launcher_vellelix.Version
         {
             get
             {
-                if (server_list.ContainsKey(reference))
+                if (server_list != null && server_list.ContainsKey(reference))
                 {
                     return server_list[reference];
                 }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Text;
 using System.Threading;
 using Lantelix.DataManager;
@@ -61,6 +62,7 @@ namespace Launcher_vellelix.Tests
             using (UserLogin user = Connect(server, "alice@example.com", "secret"))
             {
                 Assert.Null(user.LoginError);
+                Assert.Equal((SecurityProtocolType)0, ServicePointManager.SecurityProtocol & SecurityProtocolType.Ssl3);
                 Assert.False(user.IsLoginError());
                 Assert.Equal("token-1", user.AccessToken);
                 Assert.Equal("token-1", user.AuthAccessToken);

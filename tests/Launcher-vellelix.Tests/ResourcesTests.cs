@@ -54,5 +54,33 @@ namespace Launcher_vellelix.Tests
                 Assert.Equal("stone", File.ReadAllText(Path.Combine(Minecraft.Path, "texturepacks", "textures", "stone.png")));
             }
         }
+
+        [Fact]
+        public void DamagedDownloadsAreNotCountedAsUpdated()
+        {
+            byte[] damaged = Encoding.ASCII.GetBytes("not a zip");
+            string bucket = "<?xml version=\"1.0\"?><ListBucketResult><Contents><Key>sounds/hit.ogg</Key><LastModified>2013-01-01T00:00:00.000Z</LastModified><ETag>\"" + MD5(Encoding.ASCII.GetBytes("ogg")) + "\"</ETag><Size>3</Size></Contents></ListBucketResult>";
+            Dictionary<string, byte[]> files = new Dictionary<string, byte[]>
+            {
+                { "/files/servers.dat", Encoding.ASCII.GetBytes("servers v") },
+                { "/files/damaged.zip", damaged },
+                { "/bucket/", Encoding.ASCII.GetBytes(bucket) },
+                { "/bucket/sounds/hit.ogg", Encoding.ASCII.GetBytes("oga") },
+            };
+            using (WebServer server = new WebServer(files))
+            {
+                Resources_copy copy = new Resources_copy(server.Url + "files/servers.dat", "damaged-copy", MD5(Encoding.ASCII.GetBytes("servers v2")));
+                Assert.False(copy.Update());
+                Assert.False(copy.IsUpdated);
+
+                Resources_extract extract = new Resources_extract(server.Url + "files/damaged.zip", "damaged-extract", MD5(damaged));
+                Assert.False(extract.Update());
+                Assert.False(extract.IsUpdated);
+
+                Resources_amazonaws amazonaws = new Resources_amazonaws(server.Url + "bucket/", "damaged-resources/");
+                Assert.False(amazonaws.Update());
+                Assert.False(amazonaws.IsUpdated);
+            }
+        }
     }
 }

@@ -89,8 +89,10 @@ namespace Launcher_vellelix.Tests
             return bytes.ToArray();
         }
 
-        [Fact]
-        public void Ping1_7ReadsTheServerStateAndPlayers()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Ping1_7ReadsTheServerStateAndPlayers(bool in_two_reads)
         {
             List<byte[]> received = new List<byte[]>();
             int port = GameServer(stream =>
@@ -99,7 +101,12 @@ namespace Launcher_vellelix.Tests
                 received.Add(Read(stream, 2));
                 byte[] json = Encoding.UTF8.GetBytes("{\"version\":{\"name\":\"Spigot 1.7.10\",\"protocol\":5},\"players\":{\"max\":50,\"online\":2,\"sample\":[{\"name\":\"Alice\",\"id\":\"a\"},{\"name\":\"Bob\",\"id\":\"b\"}]},\"description\":{\"text\":\"Un serveur\"}}");
                 byte[] packet = new byte[] { 0x00 }.Concat(VarInt(json.Length)).Concat(json).ToArray();
-                return VarInt(packet.Length).Concat(packet).ToArray();
+                byte[] reply = VarInt(packet.Length).Concat(packet).ToArray();
+                if (!in_two_reads)
+                    return reply;
+                stream.Write(reply, 0, 20);
+                Thread.Sleep(500);
+                return reply.Skip(20).ToArray();
             });
             Server server = NewServer("1.7.10", port);
 

@@ -79,11 +79,22 @@ namespace Launcher_vellelix.Tests
                 zip.AddEntry("META-INF/MANIFEST.MF", "manifest");
                 zip.Save(natives);
             }
+            MemoryStream damaged = new MemoryStream();
+            using (ZipFile zip = new ZipFile())
+            {
+                zip.CompressionLevel = Ionic.Zlib.CompressionLevel.None;
+                zip.AddEntry("jinput.dll", "dll");
+                zip.AddEntry("jinput64.dll", "damaged");
+                zip.Save(damaged);
+            }
+            byte[] damaged_jar = damaged.ToArray();
+            damaged_jar[Encoding.ASCII.GetString(damaged_jar).IndexOf("damaged")] ^= 1;
             string hash = "ab" + new string('0', 38);
             Dictionary<string, byte[]> files = new Dictionary<string, byte[]>
             {
                 { "/libraries/com/example/lib/1.0/lib-1.0.jar", Encoding.ASCII.GetBytes("lib") },
                 { "/libraries/org/lwjgl/platform/2.9/platform-2.9-natives-windows.jar", natives.ToArray() },
+                { "/libraries/net/java/jinput/2.0/jinput-2.0-natives-windows.jar", damaged_jar },
                 { "/indexes/fetch-index.json", Encoding.ASCII.GetBytes("{\"objects\":{\"icons/icon.png\":{\"hash\":\"" + hash + "\",\"size\":4}}}") },
                 { "/objects/ab/" + hash, Encoding.ASCII.GetBytes("icon") },
             };
@@ -95,7 +106,8 @@ namespace Launcher_vellelix.Tests
                 MinecraftVersion version = new MinecraftVersion(LocalVersion("fetch", "{\"id\":\"fetch\",\"assets\":\"fetch-index\",\"libraries\":[" +
                     "{\"name\":\"com.example:lib:1.0\"}," +
                     "{\"name\":\"org.lwjgl:platform:2.9\",\"natives\":{\"windows\":\"natives-windows\"},\"extract\":{\"exclude\":[\"META-INF/\"]}}," +
-                    "{\"name\":\"com.example:osx-only:1.0\",\"rules\":[{\"action\":\"allow\",\"os\":{\"name\":\"osx\"}}]}]}"));
+                    "{\"name\":\"com.example:osx-only:1.0\",\"rules\":[{\"action\":\"allow\",\"os\":{\"name\":\"osx\"}}]}," +
+                    "{\"name\":\"net.java:jinput:2.0\",\"natives\":{\"windows\":\"natives-windows\"},\"extract\":{\"exclude\":[\"META-INF/\"]}}]}"));
 
                 version.Download();
 
@@ -105,6 +117,7 @@ namespace Launcher_vellelix.Tests
                 Assert.Equal("dll", File.ReadAllText(Path.Combine(extracted, "lwjgl.dll")));
                 Assert.False(Directory.Exists(Path.Combine(extracted, "META-INF")));
                 Assert.False(Directory.Exists(Path.Combine(libraries, "com", "example", "osx-only")));
+                Assert.False(Directory.Exists(Path.Combine(libraries, "net", "java", "jinput", "2.0", "jinput-2.0-natives-windows")));
                 Assert.Equal("icon", File.ReadAllText(Path.Combine(Minecraft.Path, "assets", "objects", "ab", hash)));
                 Assert.True(File.Exists(Path.Combine(Minecraft.Path, "assets", "indexes", "fetch-index.json")));
                 Assert.Equal(files.Count, server.Requests.Count);
