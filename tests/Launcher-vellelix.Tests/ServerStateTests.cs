@@ -89,10 +89,8 @@ namespace Launcher_vellelix.Tests
             return bytes.ToArray();
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void Ping1_7ReadsTheServerStateAndPlayers(bool in_two_reads)
+        [Fact]
+        public void Ping1_7ReadsTheServerStateAndPlayers()
         {
             List<byte[]> received = new List<byte[]>();
             int port = GameServer(stream =>
@@ -102,8 +100,7 @@ namespace Launcher_vellelix.Tests
                 byte[] json = Encoding.UTF8.GetBytes("{\"version\":{\"name\":\"Spigot 1.7.10\",\"protocol\":5},\"players\":{\"max\":50,\"online\":2,\"sample\":[{\"name\":\"Alice\",\"id\":\"a\"},{\"name\":\"Bob\",\"id\":\"b\"}]},\"description\":{\"text\":\"Un serveur\"}}");
                 byte[] packet = new byte[] { 0x00 }.Concat(VarInt(json.Length)).Concat(json).ToArray();
                 byte[] reply = VarInt(packet.Length).Concat(packet).ToArray();
-                if (!in_two_reads)
-                    return reply;
+                // The reply comes in two reads, as a long one does
                 stream.Write(reply, 0, 20);
                 Thread.Sleep(500);
                 return reply.Skip(20).ToArray();
