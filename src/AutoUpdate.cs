@@ -146,7 +146,7 @@ namespace Launcher_vellelix
                     client.DownloadFile(link, file);
                 }
                 Process.Start(file);
-                ((Window)gui).Dispatcher.Invoke((Action)delegate { Application.Current.Shutdown(); });
+                ((Window)gui).Dispatcher.Invoke(delegate { Application.Current.Shutdown(); });
                 return;
             }
             catch (Exception e)

@@ -152,7 +152,7 @@ namespace Launcher_vellelix
 
         private void user_OnLogon(UserLogin user)
         {
-            this.Dispatcher.Invoke((Action)(() => {
+            this.Dispatcher.Invoke(() => {
                 this.grdLogin.IsEnabled = true;
                 this.imgLoading.Visibility = Visibility.Hidden;
                 if (user.IsLoginError())
@@ -182,7 +182,7 @@ namespace Launcher_vellelix
                 }
                 this.launch = new Launcher_vellelix.Launcher.Launcher(user);
                 this.InitServer();
-            }));
+            });
         }
 
         private void Detect64bit()
@@ -214,13 +214,13 @@ namespace Launcher_vellelix
         {
             new System.Threading.Thread(new System.Threading.ThreadStart(CreateComboVersion)) { Name = "Populate ComboList" }.Start();
 
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 this.cboServerVersion.IsEnabled = true;
                 this.cboServerVersion.Visibility = Visibility.Visible;
                 this.butPlaySolo.IsEnabled = true;
 
-            }));
+            });
 
            UpdateServerInfos(server_update);
         }
@@ -232,13 +232,13 @@ namespace Launcher_vellelix
             Brush title_color    = Brushes.Green;
             Brush disabled_color = Brushes.Gray;
 
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 this.cboServerVersion.IsEnabled = false;
                 cboServerVersion.Items.Clear();
-            }));
+            });
 
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 ComboBoxItem cbi = new ComboBoxItem();
                 cbi.Content = "-- Choisissez votre version --";
@@ -252,12 +252,12 @@ namespace Launcher_vellelix
                 cbi.IsEnabled = false;
                 cbi.FontWeight = FontWeights.Bold;
                 cboServerVersion.Items.Add(cbi);
-            }));
+            });
 
             foreach (var version in serveurs.VersionList)
             {
                 bool is_installed = version.Value.IsInstalled();
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     ComboBoxItem cbi = new ComboBoxItem();
                     cbi.Content = version.Value;
@@ -267,10 +267,10 @@ namespace Launcher_vellelix
                         cbi.FontWeight = FontWeights.Bold;
                     }
                     cboServerVersion.Items.Add(cbi);
-                }));
+                });
             }
 
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 ComboBoxItem cbi = new ComboBoxItem();
                 cbi.Content = "-- Versions Snapshots --";
@@ -278,12 +278,12 @@ namespace Launcher_vellelix
                 cbi.IsEnabled = false;
                 cbi.FontWeight = FontWeights.Bold;
                 cboServerVersion.Items.Add(cbi);
-            }));
+            });
 
             foreach (var version in serveurs.SnapshotList)
             {
                 bool is_installed = version.Value.IsInstalled();
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     ComboBoxItem cbi = new ComboBoxItem();
                     cbi.Content = version.Value;
@@ -300,11 +300,11 @@ namespace Launcher_vellelix
                         cbi.FontWeight = FontWeights.Bold;
                     }
                     cboServerVersion.Items.Add(cbi);
-                }));
+                });
 
             }
 
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 ComboBoxItem cbi = new ComboBoxItem();
                 cbi.Content = "-- Versions Locales --";
@@ -312,11 +312,11 @@ namespace Launcher_vellelix
                 cbi.IsEnabled = false;
                 cbi.FontWeight = FontWeights.Bold;
                 cboServerVersion.Items.Add(cbi);
-            }));
+            });
 
             if (serveurs.DefaultMinecraft != null)
             {
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     ComboBoxItem cbi = new ComboBoxItem();
                     serveurs.DefaultMinecraft.VersionName = "Votre minecraft.jar";
@@ -333,13 +333,13 @@ namespace Launcher_vellelix
                         cbi.FontWeight = FontWeights.Bold;
                     }
                     cboServerVersion.Items.Add(cbi);
-                }));
+                });
             }
 
             foreach (var version in serveurs.LocalList)
             {
                 bool is_installed = version.Value.IsInstalled();
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     ComboBoxItem cbi = new ComboBoxItem();
                     cbi.Content = version.Value;
@@ -355,14 +355,14 @@ namespace Launcher_vellelix
                         cbi.FontWeight = FontWeights.Bold;
                     }
                     cboServerVersion.Items.Add(cbi);
-                }));
+                });
             }
 
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 cboServerVersion.SelectedIndex = 0;
                 cboServerVersion.IsEnabled = true;
-            }));
+            });
         }
 
         private void UpdateComboVersion()
@@ -430,7 +430,7 @@ namespace Launcher_vellelix
                 return;
             }
 
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 MCConfig.Trace(this, "UpdateServerInfos()");
 
@@ -501,7 +501,7 @@ namespace Launcher_vellelix
                 {
                     this.grdServerUpdate.Visibility = Visibility.Hidden;
                 }
-            }));
+            });
         }
 
         private MinecraftVersion getSelectedVersion()
@@ -610,11 +610,11 @@ namespace Launcher_vellelix
             }
             else
             {
-                tb_PlayerCount_Total.Dispatcher.Invoke((Action)(() =>
+                tb_PlayerCount_Total.Dispatcher.Invoke(() =>
                 {
                     tb_PlayerCount_Total.Text = count_str;
 
-                }));
+                });
             }
         }
 
@@ -815,21 +815,21 @@ namespace Launcher_vellelix
         {
             if (autoupdate.IsNewerVersionAvailable())
             {
-                this.Dispatcher.Invoke((Action)(() => {
+                this.Dispatcher.Invoke(() => {
                     this.grdUpdate.Visibility = Visibility.Visible;
                     this.lblUpdateVersion.Content = string.Format("{0} Build {1}", autoupdate.UpdateInfos["Version"], autoupdate.UpdateInfos["Build"]);
                     this.lblUpdateInfo.Text = autoupdate.UpdateInfos["Info"];
-                }));
+                });
             }
         }
 
         private void autoUpdater_OnDownloadComplete(AutoUpdate autoupdate)
         {
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 this.setUpdating(false, autoupdate.LastError);
 
-            }));
+            });
         }
 
         private void tbLink_MouseEnter(object sender, MouseEventArgs e)
@@ -984,8 +984,6 @@ namespace Launcher_vellelix
             }
 
             var version = getSelectedVersion();
-
-            bool version_installed = version != null ? version.IsInstalled() : false;
 
             this.tb_DescriptionLink.Visibility = String.IsNullOrEmpty(version.URL) ? Visibility.Hidden : Visibility.Visible;
             this.tb_Date.Visibility = !version.Date.HasValue ? Visibility.Hidden : Visibility.Visible;

@@ -241,7 +241,7 @@ namespace Launcher_vellelix.Resources
                 JObject json = JObject.Parse(result.StringASCIIBin);
                 IsVirtual = (json["virtual"] != null && (bool)json["virtual"]);
 
-                foreach (JToken tok in (IEnumerable<JToken>)json["objects"])
+                foreach (JToken tok in json["objects"])
                 {
                     JProperty jp = (JProperty)tok;
                     ResourceFile rf = new ResourceFile(jp.Name, (JObject)jp.Value, this);

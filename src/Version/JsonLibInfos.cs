@@ -71,11 +71,10 @@ namespace Launcher_vellelix.Version
 						{
 							JObject rule = (JObject)j_rule;
 							JObject os = (JObject)rule["os"];
-							var action = (string)rule["action"] == "allow" ? true : false;
+							var action = (string)rule["action"] == "allow";
 							if (os != null)
 							{
 								var name = (string)os["name"];
-								var version = (string)os["version"];
 								if (name == "windows")
 									Active = action;
 							}

@@ -26,11 +26,9 @@ namespace Launcher_vellelix.Version
 			if (!ping_serv.Enabled)
 				return -1;
 			TimeSpan TimeOut = new TimeSpan(0, 0, 50);
-			DateTime debutPing = DateTime.Now;
 			try
 			{
 				IPAddress Address = Dns.GetHostAddresses(ping_serv.IP)[0];
-				IPEndPoint destination = new IPEndPoint(Address, ping_serv.Port);
 				int pingTime = -1;
 				DataString received_data = new DataString();
 				using (TcpClient sock = new TcpClient(Address.AddressFamily))
@@ -299,7 +297,6 @@ namespace Launcher_vellelix.Version
 			}
 			if (match.Success)
 			{
-				string name = match.Groups["name"].Value;
 				ping_serv.SlotUsed = Int32.Parse(match.Groups["count"].Value);
 				ping_serv.SlotMax = Int32.Parse(match.Groups["max"].Value);
 				if (match.Groups["version"].Success)

@@ -293,7 +293,7 @@ namespace Launcher_vellelix.Version
 
                             foreach (XmlNode node_row in node_sub.ChildNodes)
                             {
-                                LibsAdapters adapter = new LibsAdapters(node_row);
+                                new LibsAdapters(node_row);
                             }
                             break;
 
