@@ -136,9 +136,9 @@ namespace Launcher_vellelix
 				{
 					if (title != null)
 					{
-						string windws_title = GetText(hwnd);
+						string window_title = GetText(hwnd);
 						foreach (string t in title)
-							if (windws_title.Contains(t))
+							if (window_title.Contains(t))
 							{
 								Hwnd.Add(hwnd);
 								return true;

@@ -376,9 +376,9 @@ namespace Launcher_vellelix
         {
             auth = new Authentification(this);
 
-            //start ping thread
+            //start login update thread
             t_update = new Thread(new ThreadStart(UpdateLoginThread));
-            t_update.Name = "Ping des serveurs Mojang";
+            t_update.Name = "Update Login";
             t_update.Priority = ThreadPriority.Lowest;
             t_update.Start();
         }

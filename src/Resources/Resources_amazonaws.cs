@@ -243,8 +243,8 @@ namespace Launcher_vellelix.Resources
                             return false;
                         }
 
-                        DataString xml = new DataString(data);
-                        xml.EcrireFichier(file);
+                        DataString content = new DataString(data);
+                        content.EcrireFichier(file);
                     }
                     catch (Exception)
                     {

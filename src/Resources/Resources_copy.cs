@@ -78,8 +78,8 @@ namespace Launcher_vellelix.Resources
                         return false;
                     }
 
-                    DataString xml = new DataString(data);
-                    xml.EcrireFichier(FILE_RESOURCES);
+                    DataString content = new DataString(data);
+                    content.EcrireFichier(FILE_RESOURCES);
                 }
             }
             catch (Exception)

@@ -14,7 +14,7 @@ namespace Launcher_vellelix.Version
 		protected Serveurs serveurs;
 		protected Server ping_serv;
 
-		protected abstract int SendPing(ref DataString data2, TimeSpan TimeOut, TcpClient sock, NetworkStream s);
+		protected abstract int SendPing(ref DataString received_data, TimeSpan TimeOut, TcpClient sock, NetworkStream s);
 		protected abstract bool ParsePingParams(DataString datas);
 		public APing(Serveurs serveurs, Server ping_serv)
 		{
